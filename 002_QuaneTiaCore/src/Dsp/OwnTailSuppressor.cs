@@ -22,6 +22,38 @@ internal sealed class OwnTailSuppressor
     private readonly int[][] _open;
 
     /// <summary>
+    ///     One low-pass per band edge and per channel; every envelope starts at zero and every band
+    ///     gain at unity, so the first frames pass unchanged. Margin and arming threshold start at the
+    ///     values of <see cref="OwnTailFast" />.
+    /// </summary>
+    public OwnTailSuppressor(int channels, int sampleRate)
+    {
+        _channels = channels;
+        _sampleRate = sampleRate;
+        MarginDb = 3f;
+        OnsetDb = 6f;
+        ArmFromDb = -30f;
+        TailMs = 1200f;
+        _split = new NAudio.Dsp.BiQuadFilter[channels][];
+        _band = new float[channels][];
+        _env = new float[channels][];
+        _floor = new float[channels][];
+        _slow = new float[channels][];
+        _gain = new float[channels][];
+        _open = new int[channels][];
+        for (var c = 0; c < channels; c++)
+        {
+            _split[c] = Edges.Select(hz => NAudio.Dsp.BiQuadFilter.LowPassFilter(sampleRate, hz, 0.7071f)).ToArray();
+            _band[c] = new float[Bands];
+            _env[c] = new float[Bands];
+            _floor[c] = new float[Bands];
+            _slow[c] = new float[Bands];
+            _gain[c] = Enumerable.Repeat(1f, Bands).ToArray();
+            _open[c] = new int[Bands];
+        }
+    }
+
+    /// <summary>
     ///     Profondeur maximale de l'atténuation, en dB. Une valeur nulle ou négative désactive le traitement.
     /// </summary>
     public float CutDb { get; set; }
