@@ -2,7 +2,8 @@ namespace QuaneTia.Core.Licensing;
 
 /// <summary>
 /// The server's answer to a key check. ServerError and NetworkError are the "no answer" values:
-/// the server could not be reached or gave an answer that could not be used.
+/// the server could not be reached or gave an answer that could not be used. EmptyKey is never
+/// the server's: a key typed as blanks, refused before any request.
 /// </summary>
 public enum LicenseActivationStatus
 {
@@ -14,7 +15,8 @@ public enum LicenseActivationStatus
     InvalidKey,
     UsedOnAnotherDevice,
     ServerError,
-    NetworkError
+    NetworkError,
+    EmptyKey
 }
 
 /// <summary>
