@@ -10,7 +10,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using QuaneTia.Core.Audio;
-using QuaneTia.Core.Hotkeys;
 using QuaneTia.Core.Updates;
 using System.Diagnostics;
 using System.Text.Json;

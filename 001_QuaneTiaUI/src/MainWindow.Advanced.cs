@@ -156,6 +156,9 @@ public partial class MainWindow : Window
     private FrameworkElement? _tourTarget;
     private ArrowSide _tourSide;
 
+    /// <summary>Where the tour's arrow sits relative to its target.</summary>
+    private enum ArrowSide { Right, Below }
+
     private void StartTourIfFirstLaunch()
     {
         // The tour only starts when the flag file is absent. It waits for Loaded priority so the

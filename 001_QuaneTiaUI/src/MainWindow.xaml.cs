@@ -11,7 +11,6 @@ using QuaneTia.Core.Devices;
 using QuaneTia.Core.Dsp;
 using QuaneTia.Core.Presets;
 using QuaneTia.Hotkeys;
-using QuaneTia.UI.Background;
 using QuaneTia.UI.Localization;
 using QuaneTia.UI.Overlay;
 
