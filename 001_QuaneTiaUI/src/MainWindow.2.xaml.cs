@@ -125,14 +125,14 @@ namespace QuaneTia.UI
             // listed yet, NotFound lets AutoStartRetry call again after its interval instead of
             // starting on another process.
             if (!(ProcessCombo.ItemsSource is IEnumerable<CandidateProcess> candidates)
-                || candidates.FirstOrDefault(c => c.ProcessId == pid) is not { ProcessId: var matched } found
+                || candidates.Cast<CandidateProcess?>().FirstOrDefault(c => c?.ProcessId == pid) is not { ProcessId: var matched } found
                 || matched != pid)
             {
                 return AutoStartAttempt.NotFound;
             }
 
             ProcessCombo.SelectedItem = found;
-            return StartProcessing(fromAutoStart: true);
+            return StartProcessing(automatic: true);
         }
 
         private void OnGameExited(int pid)
