@@ -1,6 +1,7 @@
 using NAudio.Dsp;
 using NAudio.Wave;
 using QuaneTia.Core.Dsp;
+using QuaneTia.Core.Dsp.Hrir;
 using QuaneTia.Core.Presets;
 
 namespace QuaneTia.Core;
@@ -39,10 +40,6 @@ public sealed partial class AudioProcessingPipeline : IDisposable
     /// <summary>User gain per band of <see cref="GraphicEqBands.Defaults"/>, kept for the next chain.</summary>
     private readonly double[] _bandGainsDb = GraphicEqBands.Defaults.Select(b => b.DefaultGainDb).ToArray();
     private string? _headphoneName;
-
-    public AudioProcessingPipeline()
-    {
-    }
 
     /// <summary>
     /// Per output channel ([0] = left, [1] = right), the peak of the output since the last event,
@@ -98,6 +95,33 @@ public sealed partial class AudioProcessingPipeline : IDisposable
 
     /// <summary>The loot-crate / electronic-beep tamer (<see cref="UiSfxTamer"/>): 0 is off; above, ratio 1 + amount.</summary>
     public float UiSfxTamerAmount { get; set { field = value; Push(); } }
+
+    /// <summary>
+    /// The gunfire tamer, a second <see cref="UiSfxTamer"/> whose detector listens to the crack of
+    /// shots (1.5-8 kHz) and reacts only to loud ones: 0 is off; above, ratio 1 + amount.
+    /// </summary>
+    public float GunfireTamerAmount { get; set { field = value; Push(); } }
+
+    /// <summary>The band-split compressor (<see cref="MultibandCompressor"/>).</summary>
+    public bool MultibandCompressionEnabled { get; set { field = value; Push(); } }
+    public float MultibandThresholdDb { get; set { field = value; Push(); } } = -24f;
+    public float MultibandRatio { get; set { field = value; Push(); } } = 3f;
+
+    /// <summary>The stereo widener (<see cref="StereoWidener"/>), bass kept centred.</summary>
+    public bool StereoWidthEnabled { get; set { field = value; Push(); } }
+    public float StereoWidthPercent { get; set { field = value; Push(); } } = 100f;
+
+    /// <summary>How much the player's own sounds duck the front centre, 0..1 (<see cref="FcSelfDuck"/>).</summary>
+    public float FcSelfDuckAmount { get; set { field = value; Push(); } }
+
+    /// <summary>Compression ratio of the front pair while the player's own shots sound; 1 is off (<see cref="FrontGunCompressor"/>).</summary>
+    public float OwnFrontGunCompressionRatio { get; set { field = value; Push(); } } = 1f;
+
+    /// <summary>
+    /// Render a 7.1 / 7.1.4 capture to two ears (<see cref="BinauralRenderer"/>). Read when the chain
+    /// is built: it changes the output's channel count, so a change takes effect at the next Start.
+    /// </summary>
+    public bool BinauralRequested { get; set; }
 
     /// <summary>Lowers loud centred sounds of a stereo stream (<see cref="SelfSoundSuppressor"/>).</summary>
     public bool SelfSoundSuppressionEnabled { get; set { field = value; Push(); } }
@@ -155,6 +179,9 @@ public sealed partial class AudioProcessingPipeline : IDisposable
     public float ExplosionTamerLastReductionDb
         => _chain?.ExplosionTamer is { Enabled: true } t ? -20f * MathF.Log10(MathF.Max(t.LastTameGain, 1e-6f)) : 0f;
 
+    /// <summary>What the gunfire tamer takes off at the moment, positive dB; 0 while it is off.</summary>
+    public float GunfireTamerLastReductionDb => _chain?.GunfireTamer is { Enabled: true } t ? t.LastReductionDb : 0f;
+
     /// <summary>What the UI-sound tamer takes off at the moment, positive dB; 0 while it is off.</summary>
     public float UiSfxTamerLastReductionDb => _chain?.UiSfxTamer is { Enabled: true } t ? t.LastReductionDb : 0f;
 
@@ -166,6 +193,18 @@ public sealed partial class AudioProcessingPipeline : IDisposable
 
     /// <summary>Channel count of the source the chain was built last on; 0 before any.</summary>
     internal int ChainChannelCount => _chain?.Channels ?? 0;
+
+    /// <summary>The chain runs on a surround capture (7.1 and up: 8, 12 or 16 channels).</summary>
+    public bool IsSevenOneActive => ChainChannelCount >= 8;
+
+    /// <summary>The chain renders its surround capture to two ears.</summary>
+    public bool BinauralActive => _chain?.Binaural is not null;
+
+    /// <summary>
+    /// True once the engine has learnt the scene: the shape analyzer has left its uncertain start
+    /// and judged a sound with confidence since the chain was built.
+    /// </summary>
+    public bool IsSceneCalibrated => _chain?.SceneCalibrated ?? false;
 
     /// <summary>Per-channel peak dBFS of the captured input since the last call; empty without a chain.</summary>
     public float[] ReadRawChannelPeaksDb() => _chain?.RawMeter.ReadAndResetPeaksDb() ?? [];
@@ -188,8 +227,13 @@ public sealed partial class AudioProcessingPipeline : IDisposable
         TransientBoostAmountDb = profile.TransientBoostAmountDb;
         MultibandShaperEnabled = profile.MultibandShaperEnabled;
         MultibandShaperTransientBoostDb = profile.MultibandShaperBoostDb;
+        StereoWidthEnabled = profile.StereoWidthEnabled;
+        StereoWidthPercent = profile.StereoWidthPercent;
         ExplosionTamerAmount = profile.ExplosionTamerAmount;
+        GunfireTamerAmount = profile.GunfireTamerAmount;
         UiSfxTamerAmount = profile.UiSfxTamerAmount;
+        FcSelfDuckAmount = profile.FcSelfDuckPercent / 100f;
+        OwnFrontGunCompressionRatio = profile.OwnFrontGunCompressionRatio;
         OutputBoostPercent = profile.OutputBoostPercent;
     }
 
@@ -219,9 +263,12 @@ public sealed partial class AudioProcessingPipeline : IDisposable
     /// the chain the setters and readouts act on, and returns its last provider. In order: raw peak
     /// meter, own-sound remover (it detects on the undelayed input), shape analyzer, lookahead delay,
     /// the base engine (noise gate, footstep boost, transient shaper, enemy lift on 8/12/16 channels,
-    /// compressor, explosion tamer, UI-sound tamer), graphic EQ, rest leveler (it reads the EQ's taps
-    /// in the same pull), post-engine peak meter, the stereo stages on a stereo stream (self-sound
-    /// suppressor, background reducer), output boost, limiter, then the level and spectrum taps.
+    /// compressor, multiband compressor, explosion tamer, UI-sound and gunfire tamers, then on 8
+    /// channels and more the front-centre duck and the front-gun compressor driven by the remover),
+    /// graphic EQ, rest leveler (it reads the EQ's taps in the same pull), post-engine peak meter,
+    /// the binaural renderer when requested on a surround layout, the stereo stages on a stereo
+    /// stream (self-sound suppressor, background reducer, widener), output boost, limiter, then the
+    /// level and spectrum taps.
     /// </summary>
     internal ISampleProvider BuildChain(ISampleProvider source)
     {
@@ -237,8 +284,24 @@ public sealed partial class AudioProcessingPipeline : IDisposable
         ISampleProvider p = c.Shaper;
         if (channels is 8 or 12 or 16) p = c.Lift = new EnemyUpwardLift(p);
         p = c.Compressor = new SimpleCompressor(p) { ShapeAnalyzer = c.Analyzer };
+        p = c.BandCompressor = new MultibandCompressor(p);
         p = c.ExplosionTamer = new ResidualTamer(p) { ShapeAnalyzer = c.Analyzer };
         p = c.UiSfxTamer = new UiSfxTamer(p);
+        // Shots are short, loud and crack across the upper mids and treble: the detector listens
+        // there, with a fast attack, a high threshold and a short release.
+        p = c.GunfireTamer = new UiSfxTamer(p)
+        {
+            DetectorLowHz = 1500f,
+            DetectorHighHz = 8000f,
+            ThresholdDb = -20f,
+            AttackMs = 0.5f,
+            ReleaseMs = 120f,
+        };
+        if (channels >= 8)
+        {
+            p = c.FcDuck = new FcSelfDuck(p, c.Remover);
+            p = c.FrontGun = new FrontGunCompressor(p, c.Remover);
+        }
         p = c.Eq = new GraphicEqChain(p);
         c.Leveler = new RestLeveler(p)
         {
@@ -248,14 +311,17 @@ public sealed partial class AudioProcessingPipeline : IDisposable
             FootstepBypass = c.Bypass = new FootstepBypassBus(channels, source.WaveFormat.SampleRate),
         };
         p = c.PostMeter = new ChannelPeakMeter(c.Leveler);
-        if (channels == 2)
+        if (BinauralRequested && SevenOneFourLayout.ForChannels(channels) is { } layout)
+            p = c.Binaural = new BinauralRenderer(p, layout);
+        if (p.WaveFormat.Channels == 2)
         {
             p = c.SelfSound = new SelfSoundSuppressor(p);
             p = c.Background = new BackgroundReducer(p);
+            p = c.Widener = new StereoWidener(p);
         }
         p = c.Output = new OutputBoost(p);
         p = new Limiter(p);
-        p = new OutputTap(this, p);
+        p = new OutputTap(this, c, p);
 
         for (int i = 0; i < _bandGainsDb.Length; i++)
             c.Eq.SetBandGainDb(GraphicEqBands.Defaults[i].CenterFrequencyHz, _bandGainsDb[i]);
@@ -303,8 +369,17 @@ public sealed partial class AudioProcessingPipeline : IDisposable
         c.ExplosionTamer.Ratio = 1f + MathF.Max(0f, ExplosionTamerAmount);
         c.ExplosionTamer.UseShapeJudge = UseShapeJudge;
 
+        c.BandCompressor.Enabled = MultibandCompressionEnabled;
+        c.BandCompressor.ThresholdDb = MultibandThresholdDb;
+        c.BandCompressor.Ratio = MultibandRatio;
+
         c.UiSfxTamer.Enabled = UiSfxTamerAmount > 0f;
         c.UiSfxTamer.Ratio = 1f + MathF.Max(0f, UiSfxTamerAmount);
+        c.GunfireTamer.Enabled = GunfireTamerAmount > 0f;
+        c.GunfireTamer.Ratio = 1f + MathF.Max(0f, GunfireTamerAmount);
+
+        c.FcDuck?.Amount = FcSelfDuckAmount;
+        c.FrontGun?.Ratio = OwnFrontGunCompressionRatio;
 
         // The leveler's detector reads the input of the EQ only while the leveler runs.
         c.Eq.KeepInputTap = UseShapeJudge;
@@ -320,6 +395,8 @@ public sealed partial class AudioProcessingPipeline : IDisposable
         c.SelfSound?.Enabled = SelfSoundSuppressionEnabled;
         c.SelfSound?.SuppressionAmountDb = SelfSoundSuppressionAmountDb;
         c.Background?.StrengthDb = BackgroundReductionDb;
+        c.Widener?.Enabled = StereoWidthEnabled;
+        c.Widener?.WidthPercent = StereoWidthPercent;
 
         c.Output.GainPercent = OutputBoostPercent;
     }
@@ -346,24 +423,33 @@ public sealed partial class AudioProcessingPipeline : IDisposable
         public MultibandTransientShaper Shaper = null!;
         public EnemyUpwardLift? Lift;
         public SimpleCompressor Compressor = null!;
+        public MultibandCompressor BandCompressor = null!;
         public ResidualTamer ExplosionTamer = null!;
         public UiSfxTamer UiSfxTamer = null!;
+        public UiSfxTamer GunfireTamer = null!;
+        public FcSelfDuck? FcDuck;
+        public FrontGunCompressor? FrontGun;
         public GraphicEqChain Eq = null!;
         public RestLeveler Leveler = null!;
         public FootstepBypassBus Bypass = null!;
         public ChannelPeakMeter PostMeter = null!;
+        public BinauralRenderer? Binaural;
         public SelfSoundSuppressor? SelfSound;
         public BackgroundReducer? Background;
+        public StereoWidener? Widener;
         public OutputBoost Output = null!;
+        /// <summary>Set by the output tap once the analyzer has been confident.</summary>
+        public volatile bool SceneCalibrated;
     }
 
     /// <summary>
-    /// The last stage: passes the output through and raises <see cref="LevelsChanged"/> and
-    /// <see cref="SpectrumChanged"/> from it.
+    /// The last stage: passes the output through, raises <see cref="LevelsChanged"/> and
+    /// <see cref="SpectrumChanged"/> from it, and notes when the scene is calibrated.
     /// </summary>
     private sealed class OutputTap : ISampleProvider
     {
         private readonly AudioProcessingPipeline _owner;
+        private readonly Chain _chain;
         private readonly ISampleProvider _source;
         private readonly int _channels;
         private readonly int _levelFrames;
@@ -373,9 +459,10 @@ public sealed partial class AudioProcessingPipeline : IDisposable
         private readonly float[] _window = new float[SpectrumFrames];
         private int _spectrumCount;
 
-        public OutputTap(AudioProcessingPipeline owner, ISampleProvider source)
+        public OutputTap(AudioProcessingPipeline owner, Chain chain, ISampleProvider source)
         {
             _owner = owner;
+            _chain = chain;
             _source = source;
             _channels = Math.Max(1, source.WaveFormat.Channels);
             _levelFrames = Math.Max(1, source.WaveFormat.SampleRate / LevelsPerSecond);
@@ -389,6 +476,7 @@ public sealed partial class AudioProcessingPipeline : IDisposable
         public int Read(float[] buffer, int offset, int count)
         {
             int read = _source.Read(buffer, offset, count);
+            if (!_chain.SceneCalibrated && !_chain.Analyzer.Uncertain) _chain.SceneCalibrated = true;
             int frames = read / _channels;
             for (int f = 0; f < frames; f++)
             {

@@ -1,4 +1,5 @@
 using QuaneTia.Core.Dsp;
+using QuaneTia.Core.Presets;
 
 namespace QuaneTia.Core.Tests.Engine;
 
@@ -160,5 +161,17 @@ public class AudioProcessingPipelineTests
 
         Assert.Equal(0f, off.AtkLevelerReductionDb);
         Assert.True(on.AtkLevelerReductionDb < -10f, $"{on.AtkLevelerReductionDb:0.0} dB");
+    }
+
+    [Fact]
+    public void AProfileSetsTheWholeEqAndTakesItsPercentagesAsFractions()
+    {
+        var pipeline = new AudioProcessingPipeline();
+        pipeline.SetBandGainDb(1000f, 12);
+        pipeline.ApplyProfile(new AudioProfile { FcSelfDuckPercent = 85f, OutputBoostPercent = 50f });
+
+        Assert.Equal(0.85f, pipeline.FcSelfDuckAmount, 3);
+        // The profile's EQ is flat, so the band set before is back at 0 dB; the output is at half.
+        Assert.InRange(Run(pipeline, StereoTone(1000f, 0.2f)).Max(), 0.099f, 0.101f);
     }
 }
