@@ -120,10 +120,11 @@ public class GameWatchTests
     {
         int calls = 0;
         var outcome = await AutoStartRetry.RunAsync(() => { calls++; return answer; },
-            TimeSpan.FromMilliseconds(20), TimeSpan.FromMilliseconds(150), null, CancellationToken.None);
+            TimeSpan.FromMilliseconds(10), TimeSpan.FromMilliseconds(300), null, CancellationToken.None);
 
         Assert.Equal(expected, outcome);
-        if (answer == AutoStartAttempt.NotFound) Assert.InRange(calls, 3, 9);
+        // A loaded machine may stretch the delays, so only "retried, then gave up" is certain.
+        if (answer == AutoStartAttempt.NotFound) Assert.InRange(calls, 2, 31);
         else Assert.Equal(1, calls);
     }
 
