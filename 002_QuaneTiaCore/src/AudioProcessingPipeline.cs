@@ -239,13 +239,14 @@ public sealed partial class AudioProcessingPipeline : IDisposable
         p = c.Compressor = new SimpleCompressor(p) { ShapeAnalyzer = c.Analyzer };
         p = c.ExplosionTamer = new ResidualTamer(p) { ShapeAnalyzer = c.Analyzer };
         p = c.UiSfxTamer = new UiSfxTamer(p);
+        p = BuildAtk(c, p);
         p = c.Eq = new GraphicEqChain(p);
         c.Leveler = new RestLeveler(p)
         {
             DetectBefore = c.Eq,
             BoostBusFrom = c.Eq,
             OwnTrace = c.Remover.Trace,
-            FootstepBypass = c.Bypass = new FootstepBypassBus(channels, source.WaveFormat.SampleRate),
+            FootstepBypass = c.Bypass,
         };
         p = c.PostMeter = new ChannelPeakMeter(c.Leveler);
         if (channels == 2)
@@ -322,6 +323,7 @@ public sealed partial class AudioProcessingPipeline : IDisposable
         c.Background?.StrengthDb = BackgroundReductionDb;
 
         c.Output.GainPercent = OutputBoostPercent;
+        ApplyAtk(c);
     }
 
     /// <summary>Stops the device side, if it runs, and lets the chain go. Safe to call more than once.</summary>
@@ -335,7 +337,7 @@ public sealed partial class AudioProcessingPipeline : IDisposable
     partial void StopDevices();
 
     /// <summary>The stages of one built chain, for the setters and the readouts.</summary>
-    private sealed class Chain
+    private sealed partial class Chain
     {
         public int Channels;
         public ChannelPeakMeter RawMeter = null!;
