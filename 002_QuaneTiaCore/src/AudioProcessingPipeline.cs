@@ -265,7 +265,7 @@ public sealed partial class AudioProcessingPipeline : IDisposable
     /// the base engine (noise gate, footstep boost, transient shaper, enemy lift on 8/12/16 channels,
     /// compressor, multiband compressor, explosion tamer, UI-sound and gunfire tamers, then on 8
     /// channels and more the front-centre duck and the front-gun compressor driven by the remover),
-    /// graphic EQ, rest leveler (it reads the EQ's taps in the same pull), post-engine peak meter,
+    /// the ATK solver (rear-noise rejection, band expander, footstep bus and ducker), graphic EQ, rest leveler (it reads the EQ's taps in the same pull), post-engine peak meter,
     /// the binaural renderer when requested on a surround layout, the stereo stages on a stereo
     /// stream (self-sound suppressor, background reducer, widener), output boost, limiter, then the
     /// level and spectrum taps.
@@ -302,13 +302,14 @@ public sealed partial class AudioProcessingPipeline : IDisposable
             p = c.FcDuck = new FcSelfDuck(p, c.Remover);
             p = c.FrontGun = new FrontGunCompressor(p, c.Remover);
         }
+        p = BuildAtk(c, p);
         p = c.Eq = new GraphicEqChain(p);
         c.Leveler = new RestLeveler(p)
         {
             DetectBefore = c.Eq,
             BoostBusFrom = c.Eq,
             OwnTrace = c.Remover.Trace,
-            FootstepBypass = c.Bypass = new FootstepBypassBus(channels, source.WaveFormat.SampleRate),
+            FootstepBypass = c.Bypass,
         };
         p = c.PostMeter = new ChannelPeakMeter(c.Leveler);
         if (BinauralRequested && SevenOneFourLayout.ForChannels(channels) is { } layout)
@@ -399,6 +400,7 @@ public sealed partial class AudioProcessingPipeline : IDisposable
         c.Widener?.WidthPercent = StereoWidthPercent;
 
         c.Output.GainPercent = OutputBoostPercent;
+        ApplyAtk(c);
     }
 
     /// <summary>Stops the device side, if it runs, and lets the chain go. Safe to call more than once.</summary>
@@ -412,7 +414,7 @@ public sealed partial class AudioProcessingPipeline : IDisposable
     partial void StopDevices();
 
     /// <summary>The stages of one built chain, for the setters and the readouts.</summary>
-    private sealed class Chain
+    private sealed partial class Chain
     {
         public int Channels;
         public ChannelPeakMeter RawMeter = null!;
