@@ -27,9 +27,7 @@ public class CutPlate : Decorator
         new FrameworkPropertyMetadata(default(Thickness), FrameworkPropertyMetadataOptions.AffectsMeasure));
 
     /// <summary>Length of each cut corner's sides, in device-independent pixels.</summary>
-    public static readonly DependencyProperty CutProperty = DependencyProperty.Register(
-        nameof(Cut), typeof(double), typeof(CutPlate),
-        new FrameworkPropertyMetadata(10.0, FrameworkPropertyMetadataOptions.AffectsRender));
+    private const double Cut = 10.0;
 
     public Brush? Fill
     {
@@ -47,12 +45,6 @@ public class CutPlate : Decorator
     {
         get => (Thickness)GetValue(PaddingProperty);
         set => SetValue(PaddingProperty, value);
-    }
-
-    public double Cut
-    {
-        get => (double)GetValue(CutProperty);
-        set => SetValue(CutProperty, value);
     }
 
     protected override Size MeasureOverride(Size constraint)

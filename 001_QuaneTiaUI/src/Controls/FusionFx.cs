@@ -14,9 +14,7 @@ public class FusionFx : FrameworkElement
     private static readonly Duration PlayDuration = new(TimeSpan.FromMilliseconds(650));
 
     /// <summary>The colour of the flash.</summary>
-    public static readonly DependencyProperty StrokeProperty = DependencyProperty.Register(
-        nameof(Stroke), typeof(Brush), typeof(FusionFx),
-        new FrameworkPropertyMetadata(DefaultStroke(), FrameworkPropertyMetadataOptions.AffectsRender));
+    private static readonly Color Stroke = Color.FromRgb(0xB3, 0x8C, 0xFF);
 
     /// <summary>0 = nothing shown, then the flash grows and fades until 1.</summary>
     private static readonly DependencyProperty ProgressProperty = DependencyProperty.Register(
@@ -26,12 +24,6 @@ public class FusionFx : FrameworkElement
     public FusionFx()
     {
         IsHitTestVisible = false;
-    }
-
-    public Brush Stroke
-    {
-        get => (Brush)GetValue(StrokeProperty);
-        set => SetValue(StrokeProperty, value);
     }
 
     /// <summary>Plays the flash once; a second call restarts it.</summary>
@@ -47,19 +39,12 @@ public class FusionFx : FrameworkElement
         BeginAnimation(ProgressProperty, animation);
     }
 
-    private static Brush DefaultStroke()
-    {
-        var brush = new SolidColorBrush(Color.FromRgb(0xB3, 0x8C, 0xFF));
-        brush.Freeze();
-        return brush;
-    }
-
     protected override void OnRender(DrawingContext dc)
     {
         double t = (double)GetValue(ProgressProperty);
         double w = ActualWidth, h = ActualHeight;
         if (t <= 0 || t >= 1 || w <= 0 || h <= 0) return;
-        Color color = Stroke is SolidColorBrush solid ? solid.Color : Colors.White;
+        Color color = Stroke;
         var centre = new Point(w / 2, h / 2);
         double fade = 1 - t;
 
