@@ -3,8 +3,8 @@ namespace QuaneTia.Core.Licensing;
 /// <summary>
 /// The licence server's base address, a setting: the environment variable
 /// <see cref="EnvironmentVariable"/> first, then the first line of
-/// <c>%APPDATA%\QuaneTia\license-server.txt</c>, then the placeholder <see cref="Default"/>.
-/// A value that is not an absolute http(s) address is ignored.
+/// <c>%APPDATA%\QuaneTia\license-server.txt</c> (<see cref="AppSetting"/>), else the placeholder
+/// <see cref="Default"/>, which also replaces a value that is not an absolute http(s) address.
 /// </summary>
 internal static class LicenseServerAddress
 {
@@ -13,31 +13,11 @@ internal static class LicenseServerAddress
     /// <summary>A placeholder on the product's own placeholder domain; no real server is named.</summary>
     public const string Default = "https://account.example/";
 
-    public static string SettingsFile => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
-        "QuaneTia", "license-server.txt");
-
     public static Uri Resolve()
-        => Parse(Environment.GetEnvironmentVariable(EnvironmentVariable))
-           ?? Parse(ReadSettingsFile())
-           ?? new Uri(Default);
-
-    private static string? ReadSettingsFile()
-    {
-        try
-        {
-            return File.Exists(SettingsFile) ? File.ReadLines(SettingsFile).FirstOrDefault() : null;
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            // An unreadable settings file counts as no setting.
-            return null;
-        }
-    }
+        => Parse(AppSetting.Read(EnvironmentVariable, "license-server.txt")) ?? new Uri(Default);
 
     private static Uri? Parse(string? value)
     {
-        value = value?.Trim();
         if (string.IsNullOrEmpty(value))
         {
             return null;

@@ -30,7 +30,7 @@ public sealed class UpdateClient
 
     public UpdateClient()
     {
-        _manifestAddress = ReadManifestAddress();
+        _manifestAddress = AppSetting.Read(AddressVariable, AddressFileName) ?? DefaultManifestAddress;
     }
 
     /// <summary>
@@ -69,33 +69,5 @@ public sealed class UpdateClient
             // Network failures, timeouts and anything unexpected all end as Error with the reason.
             return new(UpdateCheckStatus.Error, Detail: ex.Message);
         }
-    }
-
-    /// <summary>
-    /// The environment variable wins over the settings file, which wins over the placeholder; an
-    /// unreadable settings file counts as absent.
-    /// </summary>
-    private static string ReadManifestAddress()
-    {
-        var fromEnvironment = Environment.GetEnvironmentVariable(AddressVariable);
-        if (!string.IsNullOrWhiteSpace(fromEnvironment))
-            return fromEnvironment.Trim();
-
-        try
-        {
-            var file = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuaneTia", AddressFileName);
-            if (File.Exists(file))
-            {
-                var line = File.ReadLines(file).FirstOrDefault(l => !string.IsNullOrWhiteSpace(l));
-                if (line is not null)
-                    return line.Trim();
-            }
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-        }
-
-        return DefaultManifestAddress;
     }
 }
