@@ -553,9 +553,11 @@ public partial class MainWindow : Window
             {
                 var values = JsonSerializer.Deserialize<Dictionary<string, double>>(File.ReadAllText(EngineSettingsPath))
                              ?? new Dictionary<string, double>();
-                // Values above 0.5 mean ATK, matching the 1/0 written by SaveEngineSettings. Only
-                // the engine choice is restored here. Slider values are read from the file, but
-                // this method does not apply them.
+                // The ATK sliders get their saved values before the engine choice is set; their
+                // change handlers save nothing until loading ends.
+                foreach (var (slider, name) in AtkSettingSliders())
+                    if (values.TryGetValue(name, out var saved)) slider.Value = saved;
+                // Values above 0.5 mean ATK, matching the 1/0 written by SaveEngineSettings.
                 if (values.TryGetValue("UseAtk", out var useAtk))
                     SetEngineChoice(useAtk > 0.5);
             }

@@ -449,9 +449,7 @@ public partial class MainWindow : Window
             ApplyAtkEngineSlidersToPipeline();
             _pipeline.SetHeadphoneCorrection(_headphoneSelected);
 
-            // The overlay always shows "Pas prioritaires" on start, whatever profile was built
-            // from the sliders.
-            _overlayWindow.SetActiveProfile("Pas prioritaires");
+            _overlayWindow.SetActiveProfile(profileName);
 
             _bufferTimer.Start();
             RefreshDynamicText();

@@ -320,6 +320,7 @@ public partial class MainWindow : Window
     private void ShowCodCard()
     {
         _tourLastRect = Rect.Empty;
+        TourShade.Data = null;                            // so the throttle lets the rebuild through
         PlaceTour();                                      // shade goes full-screen
         BuildCodSteps();
         TourCodLabel.Visibility = _codOnly ? Visibility.Collapsed : Visibility.Visible;

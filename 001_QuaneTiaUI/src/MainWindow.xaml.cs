@@ -426,8 +426,6 @@ public partial class MainWindow : Window
         _profileStore.EnsureDefaultProfiles();
         _profileStore.EnsureFootstepsPriorityProfile();
         _profileStore.EnsureHeightProfile();
-        // The startup profile choice is passed in, but RefreshProfileCombo always selects the
-        // single engine profile, whatever name it receives.
         RefreshProfileCombo(PickStartupProfile(ReadLastProfileName()));
         _lastProfileReady = true;
         RegisterProfileHotkeys();
@@ -469,10 +467,11 @@ public partial class MainWindow : Window
 
     private void RefreshProfileCombo(string? selectName)
     {
-        // Only the single engine profile is offered to the user.
-        var profiles = new List<string> { "Hauteur" };
+        var profiles = _profileStore.ListProfileNames();
         ProfileCombo.ItemsSource = profiles;
-        ProfileCombo.SelectedItem = "Hauteur";
+        // The store compares names ignoring case; the listed spelling is the one selected.
+        ProfileCombo.SelectedItem = profiles.FirstOrDefault(n => string.Equals(n, selectName, StringComparison.OrdinalIgnoreCase))
+            ?? ProfileStore.HeightName;
     }
 
     private void ProfileCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -492,16 +491,12 @@ public partial class MainWindow : Window
         EqGraph.SetBandGains(profile.BandGainsDb);
         TransientBoostCheckBox.IsChecked = profile.TransientBoostEnabled;
         TransientBoostAmountSlider.Value = profile.TransientBoostAmountDb;
-        // "Accentuation des sons discrets" est retirée du catalogue → toujours
-        // désactivée, quel que soit le profil.
-        MultibandShaperCheckBox.IsChecked = false;
+        MultibandShaperCheckBox.IsChecked = profile.MultibandShaperEnabled;
         MultibandShaperBoostSlider.Value = profile.MultibandShaperBoostDb;
         StereoWidthCheckBox.IsChecked = profile.StereoWidthEnabled;
         StereoWidthAmountSlider.Value = profile.StereoWidthPercent;
-        // The explosion and gunfire amounts are fixed values here rather than profile values, and
-        // saving writes these slider values back into the profile.
-        ExplosionTamerAmountSlider.Value = 4;
-        GunfireTamerAmountSlider.Value = 0;
+        ExplosionTamerAmountSlider.Value = profile.ExplosionTamerAmount;
+        GunfireTamerAmountSlider.Value = profile.GunfireTamerAmount;
         UiSfxTamerAmountSlider.Value = profile.UiSfxTamerAmount;
         FcSelfDuckAmountSlider.Value = profile.FcSelfDuckPercent;
         OwnGunCompressionRatioSlider.Value = profile.OwnFrontGunCompressionRatio;

@@ -8,7 +8,7 @@ namespace QuaneTia.Core.Presets;
 /// The saved profiles, one JSON file per name under %APPDATA%\QuaneTia\Profiles. Names are
 /// compared ignoring case (as Windows compares file names), so saving "hauteur" replaces
 /// "Hauteur". Two profiles are seeded and can never be deleted: the factory preset
-/// "Pas prioritaires", which is never changed, and "Hauteur", the profile the window offers,
+/// "Pas prioritaires", which is never changed, and "Hauteur", the profile the window falls back to,
 /// which the user may save over but which is always loadable.
 /// </summary>
 public sealed class ProfileStore
@@ -16,7 +16,7 @@ public sealed class ProfileStore
     /// <summary>The factory preset: footsteps first.</summary>
     public const string FootstepsPriorityName = "Pas prioritaires";
 
-    /// <summary>The engine's own profile, the one the window selects.</summary>
+    /// <summary>The engine's own profile, the one the window selects when no other is chosen.</summary>
     public const string HeightName = "Hauteur";
 
     private static readonly string[] FactoryNames = [FootstepsPriorityName];
