@@ -4,8 +4,8 @@ namespace QuaneTia.UI;
 
 /// <summary>
 /// Asks before a profile is deleted: DialogResult true deletes it. Cancel is the default button,
-/// so Enter or Escape keeps the profile. The strings hold no question for this, so the window
-/// shows the profile's name under a "Delete" title with Delete and Cancel buttons.
+/// so Enter or Escape keeps the profile. The window shows the profile's name under a "Delete" title
+/// with Delete and Cancel buttons.
 /// </summary>
 public partial class DeleteProfileConfirmWindow : Window
 {

@@ -3,6 +3,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Media.Animation;
 using QuaneTia.Core.Devices;
+using QuaneTia.Core.Presets;
 using QuaneTia.Core.Updates;
 
 namespace QuaneTia.UI;
@@ -13,8 +14,7 @@ namespace QuaneTia.UI;
 /// </summary>
 public partial class MainWindow
 {
-    private static readonly string SettingsFolder = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuaneTia");
+    private static readonly string SettingsFolder = PresetFiles.Folder;
 
     /// <summary>Present once the first-launch tour was finished.</summary>
     private static readonly string TourFlag = Path.Combine(SettingsFolder, "tour-done.flag");

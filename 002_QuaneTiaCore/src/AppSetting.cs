@@ -14,7 +14,7 @@ internal static class AppSetting
             return fromEnvironment.Trim();
         try
         {
-            var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuaneTia", fileName);
+            var file = Path.Combine(Presets.PresetFiles.Folder, fileName);
             return File.Exists(file) ? File.ReadLines(file).FirstOrDefault(l => !string.IsNullOrWhiteSpace(l))?.Trim() : null;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

@@ -15,8 +15,6 @@ namespace QuaneTia.Core.Audio;
 [SupportedOSPlatform("windows")]
 public sealed class CableCapture : IDisposable
 {
-    public const int SampleRate = 48000;
-
     // Length of the WASAPI capture buffer, in ms: room for a few device periods.
     private const int BufferMs = 50;
 
@@ -30,8 +28,8 @@ public sealed class CableCapture : IDisposable
         // The engine's mix format keeps its channel layout; only a rate or sample type other than
         // 48 kHz float is asked for, and WASAPI converts.
         var mix = _capture.WaveFormat;
-        if (mix.SampleRate != SampleRate || mix.Encoding != WaveFormatEncoding.IeeeFloat || mix.BitsPerSample != 32)
-            _capture.WaveFormat = new WaveFormatExtensible(SampleRate, 32, mix.Channels);
+        if (mix.SampleRate != AudioProcessingPipeline.TargetSampleRate || mix.Encoding != WaveFormatEncoding.IeeeFloat || mix.BitsPerSample != 32)
+            _capture.WaveFormat = new WaveFormatExtensible(AudioProcessingPipeline.TargetSampleRate, 32, mix.Channels);
         ChannelCount = mix.Channels;
         _capture.DataAvailable += OnDataAvailable;
         _capture.RecordingStopped += OnRecordingStopped;
@@ -48,19 +46,6 @@ public sealed class CableCapture : IDisposable
     {
         _bridge = bridge;
         _capture.StartRecording();
-    }
-
-    /// <summary>Asks the capture thread to stop. Never throws.</summary>
-    public void Stop()
-    {
-        try
-        {
-            _capture.StopRecording();
-        }
-        catch
-        {
-            // Already stopped.
-        }
     }
 
     /// <summary>Stops and waits for the capture thread, then releases the device. Never throws.</summary>

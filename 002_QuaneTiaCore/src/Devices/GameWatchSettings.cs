@@ -27,10 +27,7 @@ public sealed class GameWatchSettings
 
     public GameWatchSettings()
     {
-        _path = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "QuaneTia",
-            "game-watch.json");
+        _path = Path.Combine(Presets.PresetFiles.Folder, "game-watch.json");
         Load();
     }
 

@@ -22,10 +22,7 @@ public static class VirtualCable
     /// endpoint leaves it untouched.</summary>
     private const string DriverInterfaceName = "VB-Audio Virtual Cable";
 
-    private static readonly string StatePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-        "QuaneTia",
-        "virtual-cable.json");
+    private static readonly string StatePath = Path.Combine(Presets.PresetFiles.Folder, "virtual-cable.json");
 
     private static CableState? _state;
 

@@ -3,10 +3,10 @@ using System.Text.Json;
 namespace QuaneTia.Core.Presets;
 
 /// <summary>
-/// Where the profiles and the small stores live: %APPDATA%\QuaneTia, the folder the VB-Cable flag
-/// already uses, and the JSON settings they are written with.
+/// Where the program keeps its files: %APPDATA%\QuaneTia (profiles, stores, settings, the licence
+/// and the window's own files), and the JSON settings the stores are written with.
 /// </summary>
-internal static class PresetFiles
+public static class PresetFiles
 {
     /// <summary>Read on each use, so a store built later follows a changed application-data folder.</summary>
     public static string Folder => Path.Combine(

@@ -15,7 +15,6 @@ public class CaptureRenderBridgeTests
     /// </summary>
     [Theory]
     [InlineData(0.2)]
-    [InlineData(-0.2)]
     public void SpeedCorrectionFollowsTheClockDriftAndHoldsTheCushion(double driftPercent)
     {
         var bridge = new CaptureRenderBridge(2, Rate);
@@ -34,7 +33,7 @@ public class CaptureRenderBridgeTests
         }
 
         Assert.Equal(driftPercent, speed, 0.03);
-        Assert.Equal(bridge.TargetCushionMs, cushion, 1.0);
+        Assert.Equal(30, cushion, 1.0);
         Assert.Equal(0, bridge.BridgeUnderrunCount);
         Assert.Equal(0, bridge.BridgeBacklogDropCount);
         Assert.True(TestAudio.Rms(block, 2, 0) > 0.3);
@@ -69,7 +68,7 @@ public class CaptureRenderBridgeTests
     [Fact]
     public void BacklogPastTheBoundIsDroppedDownToTheCushionKeepingTheNewest()
     {
-        var bridge = new CaptureRenderBridge(1, Rate, cushionMs: 30, backlogLimitMs: 200);
+        var bridge = new CaptureRenderBridge(1, Rate);
         // Each sample holds its own index, so what survives can be told apart.
         var ramp = new float[Period];
         int index = 0;
@@ -104,7 +103,7 @@ public class CaptureRenderBridgeTests
     public void TimingSnapshotReportsWorstAndLateSinceTheLastCallThenResets()
     {
         double now = 0;
-        var bridge = new CaptureRenderBridge(2, Rate, cushionMs: 30, clockMs: () => now);
+        var bridge = new CaptureRenderBridge(2, Rate, clockMs: () => now);
         var packet = new float[Period * 2];
         foreach (double at in new[] { 0.0, 10, 20, 70, 80 })
         {

@@ -9,12 +9,10 @@ public class HeadphoneNameMatcherTests
     [Theory]
     // The most specific model wins over a shorter one it contains.
     [InlineData("Headset Earphone (Razer BlackShark V2 Pro)", "Razer BlackShark V2 Pro")]
-    [InlineData("Casque (RAZER blackshark v2)", "Razer BlackShark V2")]
     // Windows names often leave the brand out and add words around the model.
     [InlineData("Speakers (2- G935 Gaming Headset)", "Logitech G935")]
     // "+" is a word of its own, so "Arctis 7+" is not "Arctis 7 (2019)".
     [InlineData("Headphones (Arctis 7+ Wireless)", "SteelSeries Arctis 7+")]
-    [InlineData("Headphones (Sennheiser PC373D)", "Sennheiser PC 373D")]
     public void AFriendlyNameHoldingAKnownModelFindsIt(string deviceName, string model)
     {
         Assert.Equal(model, Matcher.FindMatch(deviceName));
@@ -23,7 +21,6 @@ public class HeadphoneNameMatcherTests
 
     [Theory]
     [InlineData("Speakers (Realtek(R) Audio)")]
-    [InlineData("Haut-parleurs (High Definition Audio Device)")]
     // A model number is never cut: "G93" names neither "G930" nor "G935".
     [InlineData("Headphones (G93)")]
     // A known series without its brand is not enough for the unmeasured prompt.

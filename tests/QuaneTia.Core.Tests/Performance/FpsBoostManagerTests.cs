@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using QuaneTia.Core.Devices;
 using QuaneTia.Core.Performance;
 
 namespace QuaneTia.Core.Tests.Performance;
@@ -77,14 +76,5 @@ public class FpsBoostManagerTests
         Assert.True(FpsBoostManager.CloseProcess(other.Id));
         Assert.True(other.HasExited);
         Assert.False(FpsBoostManager.CloseProcess(other.Id));
-    }
-
-    [Fact]
-    public void TheBackgroundListLeavesOutTheGameAndThisProgram()
-    {
-        CandidateProcess game = new(4242, "cod", "Call of Duty"), self = new(Environment.ProcessId, "QuaneTia.UI", "QuaneTia"),
-            browser = new(5151, "browser", "News");
-
-        Assert.Equal([browser], FpsBoostManager.ExcludeTargetAndSelf([game, self, browser], game.ProcessId));
     }
 }

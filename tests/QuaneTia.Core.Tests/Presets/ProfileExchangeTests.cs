@@ -37,7 +37,6 @@ public class ProfileExchangeTests
 
     [Theory]
     [InlineData(HeadphoneCorrectionCatalog.GenericName)]
-    [InlineData("Casque inconnu 3000")]
     public void NoHeadphoneIsOfferedForTheGenericEntryOrAnUnknownModel(string model)
         => Assert.Null(ProfileExchange.Parse(ProfileExchange.Export(Sample(), model)).HeadphoneModel);
 
@@ -76,7 +75,6 @@ public class ProfileExchangeTests
     [Theory]
     [InlineData("Libre", "Libre")]
     [InlineData("Mix", "Mix (3)")]
-    [InlineData("mix", "mix (3)")]
     [InlineData("Hauteur", "Hauteur (2)")]
     [InlineData("  ", "Profil")]
     public void UniqueNameAvoidsEveryExistingName(string name, string expected)

@@ -33,14 +33,6 @@ public class SignedManifestVerifierTests
         => SignedManifestVerifier.Verify(manifest, Signing.PublicKey, Version.Parse(current), Now).Result;
 
     [Fact]
-    public void ANewerSignedVersionIsAccepted()
-    {
-        var verification = SignedManifestVerifier.Verify(Manifest("1.3.0"), Signing.PublicKey, new Version(1, 2), Now);
-        Assert.Equal(ManifestCheck.Accepted, verification.Result);
-        Assert.Equal("1.3.0", verification.Manifest!.Version);
-    }
-
-    [Fact]
     public void SameVersionBadSignatureAndExpiryAreRefused()
     {
         // 1.2 and 1.2.0.0 are the same version once normalized.

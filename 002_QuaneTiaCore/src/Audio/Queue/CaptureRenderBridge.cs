@@ -17,11 +17,11 @@ namespace QuaneTia.Core.Audio.Queue;
 /// </summary>
 public sealed class CaptureRenderBridge : ISampleProvider
 {
-    /// <summary>Default target of buffered audio, in ms: two 10 ms device periods plus a margin.</summary>
-    public const double DefaultCushionMs = 30;
+    // Target of buffered audio, in ms: two 10 ms device periods plus a margin.
+    private const double CushionMs = 30;
 
-    /// <summary>Default backlog bound, in ms, past which the oldest audio is dropped.</summary>
-    public const double DefaultBacklogLimitMs = 200;
+    // Backlog bound, in ms, past which the oldest audio is dropped.
+    private const double BacklogLimitMs = 200;
 
     /// <summary>Largest speed correction, in percent either way.</summary>
     public const double MaxSpeedPercent = 1.0;
@@ -40,8 +40,6 @@ public sealed class CaptureRenderBridge : ISampleProvider
     private readonly object _lock = new();
     private readonly int _channels;
     private readonly int _sampleRate;
-    private readonly double _cushionMs;
-    private readonly double _backlogLimitMs;
     private readonly Func<double> _clockMs;
 
     private readonly float[] _ring;
@@ -70,18 +68,13 @@ public sealed class CaptureRenderBridge : ISampleProvider
 
     /// <param name="channels">Interleaved channels of the captured stream.</param>
     /// <param name="sampleRate">Rate of both sides, in Hz.</param>
-    /// <param name="cushionMs">Buffered audio the speed correction aims at.</param>
-    /// <param name="backlogLimitMs">Buffered audio past which <see cref="RecoverCaptureBacklogIfNeeded"/> drops the excess.</param>
     /// <param name="clockMs">Time source in ms for the timing statistics (tests pass a synthetic one).</param>
-    public CaptureRenderBridge(int channels, int sampleRate = 48000, double cushionMs = DefaultCushionMs,
-        double backlogLimitMs = DefaultBacklogLimitMs, Func<double>? clockMs = null)
+    public CaptureRenderBridge(int channels, int sampleRate = 48000, Func<double>? clockMs = null)
     {
         ArgumentOutOfRangeException.ThrowIfLessThan(channels, 1);
         ArgumentOutOfRangeException.ThrowIfLessThan(sampleRate, 1);
         _channels = channels;
         _sampleRate = sampleRate;
-        _cushionMs = cushionMs;
-        _backlogLimitMs = Math.Max(backlogLimitMs, cushionMs);
         _clockMs = clockMs ?? (() => Stopwatch.GetTimestamp() * 1000.0 / Stopwatch.Frequency);
         _capacityFrames = Math.Max(1, (int)(CapacityMs * sampleRate / 1000));
         _ring = new float[_capacityFrames * channels];
@@ -90,9 +83,6 @@ public sealed class CaptureRenderBridge : ISampleProvider
     }
 
     public WaveFormat WaveFormat { get; }
-
-    /// <summary>The buffered audio the speed correction aims at, in ms.</summary>
-    public double TargetCushionMs => _cushionMs;
 
     /// <summary>Audio waiting in the queue right now, in ms.</summary>
     public double CaptureBufferedMs
@@ -144,7 +134,7 @@ public sealed class CaptureRenderBridge : ISampleProvider
             {
                 double waitMs = now - _lastWriteMs;
                 _worstWaitMs = Math.Max(_worstWaitMs, waitMs);
-                if (waitMs > _cushionMs) _lateWaits++;
+                if (waitMs > CushionMs) _lateWaits++;
             }
             _lastWriteMs = now;
             if (frames == 0) return;
@@ -180,7 +170,7 @@ public sealed class CaptureRenderBridge : ISampleProvider
         int written = 0;
         lock (_lock)
         {
-            if (!_primed && FramesToMs(_count) >= _cushionMs && _count > 0)
+            if (!_primed && FramesToMs(_count) >= CushionMs && _count > 0)
             {
                 TakeFrame(_previous);
                 _fraction = 0;
@@ -227,8 +217,8 @@ public sealed class CaptureRenderBridge : ISampleProvider
     {
         lock (_lock)
         {
-            if (FramesToMs(_count) <= _backlogLimitMs) return;
-            DropOldest(_count - MsToFrames(_cushionMs));
+            if (FramesToMs(_count) <= BacklogLimitMs) return;
+            DropOldest(_count - MsToFrames(CushionMs));
             _backlogDrops++;
             // The error that built the backlog says nothing about the clocks' drift.
             _smoothedMs = FramesToMs(_count);
@@ -276,7 +266,7 @@ public sealed class CaptureRenderBridge : ISampleProvider
     {
         double alpha = 1 - Math.Exp(-blockMs / LevelSmoothingMs);
         _smoothedMs += (FramesToMs(_count) - _smoothedMs) * alpha;
-        double error = _smoothedMs - _cushionMs;
+        double error = _smoothedMs - CushionMs;
         double integral = _integral + error * blockMs / 1000;
         double speed = ProportionalPercentPerMs * error + IntegralPercentPerMsSecond * integral;
         // The accumulated error only grows while the correction is not at its limit.

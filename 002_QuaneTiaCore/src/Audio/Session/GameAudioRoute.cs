@@ -11,7 +11,7 @@ namespace QuaneTia.Core.Audio.Session;
 /// so it must be undone when processing stops.
 /// </summary>
 [SupportedOSPlatform("windows")]
-public sealed class GameAudioRoute : IDisposable
+public sealed class GameAudioRoute
 {
     // The console and multimedia roles are the ones a game's default stream follows.
     private static readonly Role[] RoutedRoles = [Role.Multimedia, Role.Console];
@@ -93,8 +93,6 @@ public sealed class GameAudioRoute : IDisposable
             _policy = null;
         }
     }
-
-    public void Dispose() => Undo();
 
     /// <summary>
     /// Whether the process holds an audio session on the default render device or on
