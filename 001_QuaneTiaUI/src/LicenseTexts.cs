@@ -22,7 +22,6 @@ internal static class LicenseTexts
         var loc = LocalizationManager.Instance;
         return result.Status switch
         {
-            LicenseActivationStatus.EmptyKey => loc["LicenseErrorEmptyKey"],
             LicenseActivationStatus.SubscriptionEnded => loc["LicenseEndedSubscription"],
             LicenseActivationStatus.PaymentFailed => loc["LicenseEndedPayment"],
             LicenseActivationStatus.Expired => loc["LicenseErrorExpired"],

@@ -2,8 +2,7 @@ namespace QuaneTia.Core.Licensing;
 
 /// <summary>
 /// The server's answer to a key check. ServerError and NetworkError are the "no answer" values:
-/// the server could not be reached or gave an answer that could not be used. EmptyKey is never
-/// the server's: a key typed as blanks, refused before any request.
+/// the server could not be reached or gave an answer that could not be used.
 /// </summary>
 public enum LicenseActivationStatus
 {
@@ -15,8 +14,7 @@ public enum LicenseActivationStatus
     InvalidKey,
     UsedOnAnotherDevice,
     ServerError,
-    NetworkError,
-    EmptyKey
+    NetworkError
 }
 
 /// <summary>

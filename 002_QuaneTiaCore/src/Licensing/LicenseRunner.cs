@@ -14,8 +14,9 @@ namespace QuaneTia.Core.Licensing;
 public sealed class LicenseRunner : IDisposable
 {
     /// <summary>
-    /// How long a plain or dated key runs on without the server, counted from the last verification
-    /// the server answered (see <see cref="OfflineGracePolicy"/>).
+    /// How long a plain or dated key runs on without the server, counted from the issue time the
+    /// server signed into the stored token, when that token verifies for this key and this device
+    /// (see <see cref="OfflineGracePolicy"/>); without such a token there is no grace.
     /// </summary>
     public static readonly TimeSpan OfflineGrace = TimeSpan.FromDays(7);
 
@@ -42,8 +43,9 @@ public sealed class LicenseRunner : IDisposable
         _client = client;
         _store = store;
         _deviceFingerprint = deviceFingerprint;
-        _monitor = new LicenseMonitor(offlineGrace: now =>
-            OfflineGracePolicy.Allows(_store.LastVerifiedUtc, _store.HighestSeenUtc, now, OfflineGrace));
+        // No time is given to the check, so an expired token still carries its signed issue time.
+        _monitor = new LicenseMonitor(offlineGrace: now => VerifyStoredToken(nowUtc: null) is { IsValid: true } signed
+            && OfflineGracePolicy.Allows(signed.IssuedAtUtc, _store.HighestSeenUtc, now, OfflineGrace));
         _timer = new Timer(_ => _ = PollAsync(), null, PollInterval, PollInterval);
     }
 
@@ -80,7 +82,7 @@ public sealed class LicenseRunner : IDisposable
             if (HasStoredKey)
             {
                 // Verified with no nonce: the stored token proves an earlier activation, not this one.
-                _monitor.StartKey(VerifyStoredToken(), verifiedJustNow: false);
+                _monitor.StartKey(VerifyStoredToken(DateTime.UtcNow), verifiedJustNow: false);
                 return await PollMonitorAsync();
             }
 
@@ -99,18 +101,12 @@ public sealed class LicenseRunner : IDisposable
         }))!;
 
     /// <summary>
-    /// Activate a key the user typed. A blank key is refused before any request
-    /// (<see cref="LicenseActivationStatus.EmptyKey"/>). An activated key is stored and the licence
-    /// runs on it; any other answer changes nothing, and its status and detail are for the key
-    /// window.
+    /// Activate a key the user typed (the key window refuses a blank one before calling). An
+    /// activated key is stored and the licence runs on it; any other answer changes nothing, and
+    /// its status and detail are for the key window.
     /// </summary>
-    public async Task<LicenseActivationResult> ActivateAsync(string? key)
+    public async Task<LicenseActivationResult> ActivateAsync(string key)
     {
-        if (string.IsNullOrWhiteSpace(key))
-        {
-            return new LicenseActivationResult(LicenseActivationStatus.EmptyKey);
-        }
-
         LicenseActivationResult result = null!;
         await SettleAsync(async () =>
         {
@@ -119,7 +115,7 @@ public sealed class LicenseRunner : IDisposable
             {
                 return null;
             }
-            _monitor.StartKey(VerifyStoredToken(), verifiedJustNow: true);
+            _monitor.StartKey(VerifyStoredToken(DateTime.UtcNow), verifiedJustNow: true);
             return _monitor.Tick();
         });
         return result;
@@ -182,7 +178,7 @@ public sealed class LicenseRunner : IDisposable
 
     private (bool, LicenseKind, bool, DateTime?) Info() => (_monitor.IsRunning, Kind, IsSubscription, AccessUntilUtc);
 
-    /// <summary>Ask the server about a key; an activation is stored with its token and time.</summary>
+    /// <summary>Ask the server about a key; an activation is stored with its token.</summary>
     private async Task<LicenseActivationResult> CheckKeyAsync(string key)
     {
         LicenseActivationResult result = await _client.CheckKeyAsync(key, _deviceFingerprint);
@@ -190,13 +186,12 @@ public sealed class LicenseRunner : IDisposable
         {
             _store.Key = key;
             _store.Token = result.Token;
-            _store.LastVerifiedUtc = DateTime.UtcNow;
             _store.Save();
         }
         return result;
     }
 
-    private LicenseTokenVerification VerifyStoredToken()
+    private LicenseTokenVerification VerifyStoredToken(DateTime? nowUtc)
         => LicenseTokenVerifier.Verify(_store.Token!, LicenseSigningPublicKey.Bytes, _store.Key ?? "",
-            _deviceFingerprint, expectedNonce: null, DateTime.UtcNow);
+            _deviceFingerprint, expectedNonce: null, nowUtc);
 }

@@ -4,8 +4,8 @@ namespace QuaneTia.Core.Licensing;
 
 /// <summary>
 /// What the licence keeps between runs, in <c>%APPDATA%\QuaneTia\license.json</c>: the activated
-/// key, the last token the server signed for it, when the server last verified it and the highest
-/// time this machine has shown — the two times <see cref="OfflineGracePolicy"/> takes.
+/// key, the last token the server signed for it (its issue time starts the offline grace) and the
+/// highest time this machine has shown — the two times <see cref="OfflineGracePolicy"/> takes.
 /// </summary>
 internal sealed class LicenseStore
 {
@@ -26,7 +26,6 @@ internal sealed class LicenseStore
 
     public string? Key { get; set; }
     public LicenseToken? Token { get; set; }
-    public DateTime? LastVerifiedUtc { get; set; }
     public DateTime? HighestSeenUtc { get; set; }
 
     /// <summary>Raise <see cref="HighestSeenUtc"/> to <paramref name="nowUtc"/>; it never goes back.</summary>
@@ -48,7 +47,7 @@ internal sealed class LicenseStore
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
             string temporary = _path + ".tmp";
-            File.WriteAllText(temporary, JsonSerializer.Serialize(new Stored(Key, Token, LastVerifiedUtc, HighestSeenUtc), Json));
+            File.WriteAllText(temporary, JsonSerializer.Serialize(new Stored(Key, Token, HighestSeenUtc), Json));
             File.Move(temporary, _path, overwrite: true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -68,14 +67,13 @@ internal sealed class LicenseStore
             Stored? stored = JsonSerializer.Deserialize<Stored>(File.ReadAllText(_path), Json);
             Key = stored?.Key;
             Token = stored?.Token;
-            LastVerifiedUtc = stored?.LastVerifiedUtc;
             HighestSeenUtc = stored?.HighestSeenUtc;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
-            // An unreadable store is an empty one: no key, no verification, so no offline grace.
+            // An unreadable store is an empty one: no key, no token, so no offline grace.
         }
     }
 
-    private sealed record Stored(string? Key, LicenseToken? Token, DateTime? LastVerifiedUtc, DateTime? HighestSeenUtc);
+    private sealed record Stored(string? Key, LicenseToken? Token, DateTime? HighestSeenUtc);
 }

@@ -2,8 +2,9 @@ namespace QuaneTia.Core.Licensing;
 
 /// <summary>
 /// How long a license that passed an online check may keep working without any
-/// further network check. The grace is measured from the last successful re-verify,
-/// never from the activation date, and is a FIXED window — it never extends.
+/// further network check. The grace is measured from the last successful re-verify (the
+/// issue time the server signed into its token), never from the activation date, and is a
+/// FIXED window — it never extends.
 /// </summary>
 /// <remarks>
 /// A clock-rolled license is rejected FAIL-CLOSED: a last-verify timestamp too far

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
 using QuaneTia.Core.Licensing;
 
 namespace QuaneTia.Core.Tests.Licensing;
@@ -12,18 +13,6 @@ namespace QuaneTia.Core.Tests.Licensing;
 public class LicenseRunnerTests
 {
     private const string Device = "device-1";
-
-    [Fact]
-    public async Task AKeyTypedAsBlanksIsRefusedWithoutARequest()
-    {
-        using var server = new RefusingServer();
-        using var runner = Runner(server.Address, NewStore());
-
-        var result = await runner.ActivateAsync("   ");
-
-        Assert.Equal(LicenseActivationStatus.EmptyKey, result.Status);
-        Assert.Equal(0, server.Requests);
-    }
 
     [Fact]
     public async Task AgainstTheStandInAStoredKeyEndsWithTheGateClosedAndTheRefusalsReason()
@@ -76,51 +65,61 @@ public class LicenseRunnerTests
     }
 
     [Theory]
-    [InlineData(1, true)]
-    [InlineData(8, false)]
-    public async Task WithNoServerTheGateFollowsTheOfflineGrace(int daysSinceVerified, bool open)
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task WithNoServerAHandWrittenStoreLeavesTheGateClosed(bool tokenSignedByAnotherKey)
     {
         var nowhere = new Uri($"http://127.0.0.1:{FreePort()}/");
-        var store = NewStore();
-        store.Key = "ABCD-1234";
-        store.LastVerifiedUtc = DateTime.UtcNow.AddDays(-daysSinceVerified);
-        using var runner = Runner(nowhere, store);
+        string path = Path.Combine(TestAppData.Root, Guid.NewGuid().ToString("N"), "license.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        string token = tokenSignedByAnotherKey ? OtherKeysToken() : "null";
+        File.WriteAllText(path, $$"""{"key":"ABCD-1234","token":{{token}},"lastVerifiedUtc":"{{DateTime.UtcNow:O}}"}""");
+        using var runner = Runner(nowhere, new LicenseStore(path));
 
         var noAnswer = await new LicenseClient(nowhere).CheckKeyAsync("ABCD-1234", Device);
         var decision = await runner.StartAsync();
 
         Assert.Equal(LicenseActivationStatus.NetworkError, noAnswer.Status);
         Assert.False(string.IsNullOrEmpty(noAnswer.Detail));
-        Assert.Equal(open, decision.Allowed);
-        Assert.Equal(open ? LicenseStopReason.None : LicenseStopReason.ServerUnreachable, decision.Reason);
-        Assert.Equal(open, LicenseGate.IsOpen);
+        Assert.False(decision.Allowed);
+        Assert.Equal(LicenseStopReason.ServerUnreachable, decision.Reason);
+        Assert.False(LicenseGate.IsOpen);
     }
 
     [Fact]
     public async Task ARefusalWhileRunningClosesTheGateAndTellsTheReason()
     {
-        using var server = new RefusingServer { KeyAnswer = null };
-        var store = NewStore();
-        store.Key = "ABCD-1234";
-        store.LastVerifiedUtc = DateTime.UtcNow.AddHours(-1);
-        using var runner = Runner(server.Address, store);
+        using var server = new RefusingServer { TrialHoursLeft = 23 };
+        using var runner = Runner(server.Address, NewStore());
         var stops = new List<LicenseDecision>();
         runner.ProcessingStopped += stops.Add;
 
-        // A server error is no answer: the grace keeps the licence running.
+        // The server answers the trial as running: the gate opens.
         Assert.True((await runner.StartAsync()).Allowed);
         Assert.True(LicenseGate.IsOpen);
 
-        server.KeyAnswer = """{"status":"revoked"}""";
+        server.TrialHoursLeft = -1;
         await runner.StartAsync();
 
         Assert.False(LicenseGate.IsOpen);
-        Assert.Equal(LicenseStopReason.Revoked, Assert.Single(stops).Reason);
+        Assert.Equal(LicenseStopReason.TrialEnded, Assert.Single(stops).Reason);
     }
 
     private static LicenseRunner Runner(Uri server, LicenseStore store) => new(new LicenseClient(server), store, Device);
 
     private static LicenseStore NewStore() => new(Path.Combine(TestAppData.Root, Guid.NewGuid().ToString("N"), "license.json"));
+
+    /// <summary>A token for this key and device, signed by a key of the test's own.</summary>
+    private static string OtherKeysToken()
+    {
+        var now = DateTimeOffset.UtcNow;
+        byte[] payload = JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            product = LicenseTokenVerifier.Product, keyHash = LicenseTokenVerifier.KeyHash("ABCD-1234"), deviceFingerprint = Device,
+            status = "activated", issuedAt = now, expiresAt = now.AddDays(1), nonce = "n",
+        });
+        return $$"""{"payload":"{{Convert.ToBase64String(payload)}}","signature":"{{Convert.ToBase64String(new TestSigning().Sign(payload))}}"}""";
+    }
 
     private static int FreePort()
     {
@@ -133,7 +132,8 @@ public class LicenseRunnerTests
 
     /// <summary>
     /// Answers like the stand-in: a key check gets <see cref="KeyAnswer"/> (invalid_key unless
-    /// changed; null answers 503), a trial check an ended trial. Counts the requests.
+    /// changed; null answers 503), a trial check a trial with <see cref="TrialHoursLeft"/> (ended
+    /// unless changed). Counts the requests.
     /// </summary>
     private sealed class RefusingServer : IDisposable
     {
@@ -150,6 +150,7 @@ public class LicenseRunnerTests
 
         public Uri Address { get; }
         public string? KeyAnswer { get; set; } = """{"status":"invalid_key"}""";
+        public int TrialHoursLeft { get; set; } = -1;
         public int Requests => _requests;
 
         public void Dispose() => _listener.Close();
@@ -169,8 +170,9 @@ public class LicenseRunnerTests
                 }
                 Interlocked.Increment(ref _requests);
                 DateTimeOffset now = DateTimeOffset.UtcNow;
+                int left = TrialHoursLeft;
                 string? answer = context.Request.Url!.AbsolutePath == "/" + LicenseClient.TrialCheckPath
-                    ? $$"""{"startedAt":"{{now.AddHours(-25):O}}","expiresAt":"{{now.AddHours(-1):O}}","expired":true,"serverNow":"{{now:O}}"}"""
+                    ? $$"""{"startedAt":"{{now.AddHours(left - 24):O}}","expiresAt":"{{now.AddHours(left):O}}","expired":{{(left > 0 ? "false" : "true")}},"serverNow":"{{now:O}}"}"""
                     : KeyAnswer;
                 context.Response.StatusCode = answer is null ? 503 : 200;
                 if (answer is not null)
@@ -186,11 +188,11 @@ public class LicenseRunnerTests
 public class LicenseStoreTests
 {
     [Fact]
-    public void TheStoreKeepsTheKeyTokenAndTimesAcrossInstances()
+    public void TheStoreKeepsTheKeyTokenAndHighestTimeAcrossInstances()
     {
         string path = Path.Combine(TestAppData.Root, Guid.NewGuid().ToString("N"), "license.json");
         var verified = new DateTime(2026, 12, 1, 12, 0, 0, DateTimeKind.Utc);
-        var store = new LicenseStore(path) { Key = "ABCD-1234", Token = new LicenseToken("cGF5bG9hZA==", "c2ln"), LastVerifiedUtc = verified };
+        var store = new LicenseStore(path) { Key = "ABCD-1234", Token = new LicenseToken("cGF5bG9hZA==", "c2ln") };
         store.RecordSeen(verified.AddHours(2));
         store.RecordSeen(verified.AddHours(1));
         store.Save();
@@ -199,8 +201,7 @@ public class LicenseStoreTests
 
         Assert.Equal("ABCD-1234", reopened.Key);
         Assert.Equal(store.Token, reopened.Token);
-        Assert.Equal(verified, reopened.LastVerifiedUtc);
         Assert.Equal(verified.AddHours(2), reopened.HighestSeenUtc);
-        Assert.Equal(DateTimeKind.Utc, reopened.LastVerifiedUtc!.Value.Kind);
+        Assert.Equal(DateTimeKind.Utc, reopened.HighestSeenUtc!.Value.Kind);
     }
 }
