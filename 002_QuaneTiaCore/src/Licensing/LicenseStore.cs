@@ -19,10 +19,7 @@ internal sealed class LicenseStore
         Load();
     }
 
-    /// <summary>DoNotVerify: a folder that does not exist yet is created on save, not turned into "".</summary>
-    public static string DefaultPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
-        "QuaneTia", "license.json");
+    public static string DefaultPath => Path.Combine(Presets.PresetFiles.Folder, "license.json");
 
     public string? Key { get; set; }
     public LicenseToken? Token { get; set; }

@@ -8,9 +8,12 @@ namespace QuaneTia.Core.Presets;
 /// </summary>
 public static class PresetFiles
 {
-    /// <summary>Read on each use, so a store built later follows a changed application-data folder.</summary>
+    /// <summary>
+    /// Read on each use, so a store built later follows a changed application-data folder.
+    /// DoNotVerify: a folder that does not exist yet is created on save, not turned into "".
+    /// </summary>
     public static string Folder => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
         "QuaneTia");
 
     /// <summary>camelCase names, case-insensitive reading, indented so a file can be read by eye.</summary>

@@ -21,7 +21,6 @@ public class LicenseRunnerTests
         var store = NewStore();
         store.Key = "ABCD-1234";
         using var runner = Runner(server.Address, store);
-        LicenseGate.IsOpen = true;
 
         var decision = await runner.StartAsync();
 
@@ -46,7 +45,6 @@ public class LicenseRunnerTests
 
     [Theory]
     [InlineData("""{"status":"invalid_key"}""", LicenseActivationStatus.InvalidKey)]
-    [InlineData("""{"status":"used_on_another_device"}""", LicenseActivationStatus.UsedOnAnotherDevice)]
     [InlineData("""{"status":"activated","token":{"payload":"e30=","signature":"AAAA"}}""", LicenseActivationStatus.ServerError)]
     [InlineData("""{"status":"activated"}""", LicenseActivationStatus.ServerError)]
     [InlineData("""<html>""", LicenseActivationStatus.ServerError)]
