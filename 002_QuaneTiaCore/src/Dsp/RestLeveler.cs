@@ -359,9 +359,10 @@ namespace QuaneTia.Core.Dsp
                         if (protectOwn && c > ChLfe) music = squareLoudness ? music + weighted : MathF.Max(music, weighted);
                     }
                     // With a ratio at or below 1 there is no gain computing, only makeup and the
-                    // boost bus, clamped.
+                    // boost bus, clamped; the readout shows no reduction.
                     if (!compress)
                     {
+                        LastReductionDb = 0f;
                         if (makeup > 1f || boost != null)
                         {
                             for (int c = 0; c < _channels; c++)

@@ -42,4 +42,18 @@ public class RestLevelerTests
         // The gate did cut the quiet rest.
         Assert.True(TestAudio.Rms(simd, 8, 0, 2000) < TestAudio.Rms(eight, 8, 0, 2000));
     }
+
+    [Fact]
+    public void ReductionReadoutFallsToZeroWhenTheRatioDropsToOne()
+    {
+        var input = TestAudio.Tone(1000f, 0.9f, 9600);
+        var leveler = new RestLeveler(new BufferSource(input, 2)) { Enabled = true };
+        var buffer = new float[input.Length / 2];
+        leveler.Read(buffer, 0, buffer.Length);
+        Assert.True(leveler.LastReductionDb < -6f, $"{leveler.LastReductionDb:0.0} dB");
+
+        leveler.Ratio = 1f;
+        leveler.Read(buffer, 0, buffer.Length);
+        Assert.Equal(0f, leveler.LastReductionDb);
+    }
 }
