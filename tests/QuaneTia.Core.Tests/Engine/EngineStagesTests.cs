@@ -77,6 +77,26 @@ public class EngineStagesTests
     }
 
     [Fact]
+    public void TheAdvancedPageLowersOwnShotsAndBackgroundNoiseMoreAtDeeperSettings()
+    {
+        // As the Advanced page sets them. 8 channels: a loud centred burst on FL and FR from 0.1 s to
+        // 0.2 s, which the remover takes as the player's own shot.
+        var shot = new float[Second / 4 * 8];
+        for (int f = 4800; f < 9600; f++)
+            shot[f * 8] = shot[f * 8 + 1] = 0.5f * MathF.Sin(2f * MathF.PI * 300f * f / Second);
+        double Shot(float depth) => TestAudio.Db(TestAudio.Rms(Run(new AudioProcessingPipeline { OwnShotDepthDb = depth, OwnSelfDepthDb = -30f }, shot, 8), 8, 0, 4800));
+        // Stereo: a steady low hiss.
+        var random = new Random(7);
+        var hiss = new float[Second];
+        for (int i = 0; i < hiss.Length; i++) hiss[i] = (float)(random.NextDouble() * 2 - 1) * 0.001f;
+        double Hiss(float strength) => TestAudio.Db(TestAudio.Rms(Run(new AudioProcessingPipeline { BackgroundReductionDb = strength }, hiss), 2, 0, Second / 4));
+
+        double shallow = Shot(-10f), deep = Shot(-40f), light = Hiss(5f), strong = Hiss(30f);
+        Assert.True(deep < shallow - 15, $"shot {shallow:0.0} dB -> {deep:0.0} dB");
+        Assert.True(strong < light - 5, $"hiss {light:0.0} dB -> {strong:0.0} dB");
+    }
+
+    [Fact]
     public void ASoundOnOneSideSpeakerIsLouderAndEarlierInThatEar()
     {
         // 7.1: SL (channel 6, 90° left) gets a click at frame 1000, then a burst of noise.
