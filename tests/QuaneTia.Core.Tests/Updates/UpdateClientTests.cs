@@ -28,7 +28,7 @@ public class UpdateClientTests
         return new Ed25519PrivateKeyParameters(Convert.FromBase64String(line.Trim()), 0);
     }
 
-    private static string Manifest(string version, bool tamper = false)
+    private static string Manifest(string version, bool tamper = false, DateTimeOffset? expiresAt = null)
     {
         var payload = JsonSerializer.SerializeToUtf8Bytes(new
         {
@@ -38,7 +38,8 @@ public class UpdateClientTests
             notes = "notes",
             sha256 = new string('b', 64),
             fileName = "setup.exe",
-            issuedAt = DateTimeOffset.UtcNow.AddMinutes(-1),
+            issuedAt = DateTimeOffset.UtcNow.AddMinutes(-2),
+            expiresAt,
         });
         var signer = new Ed25519Signer();
         signer.Init(true, StandInKey());
@@ -66,7 +67,7 @@ public class UpdateClientTests
     private static async Task<UpdateCheckResult> Check(string? manifest)
     {
         var port = FreePort();
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuaneTia");
+        var folder = Core.Presets.PresetFiles.Folder;
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, UpdateClient.AddressFileName), $"http://127.0.0.1:{port}/updates/manifest.json\n");
         if (manifest is null)
@@ -105,12 +106,16 @@ public class UpdateClientTests
     }
 
     [Fact]
-    public async Task ASignatureThatDoesNotMatchIsAnError()
+    public async Task ABadSignatureOrAnExpiredManifestIsAnErrorWithItsReason()
     {
         var result = await Check(Manifest("1.3.0", tamper: true));
         Assert.Equal(UpdateCheckStatus.Error, result.Status);
         Assert.Null(result.Manifest);
         Assert.Contains(nameof(ManifestCheck.BadSignature), result.Detail);
+
+        result = await Check(Manifest("1.3.0", expiresAt: DateTimeOffset.UtcNow.AddMinutes(-1)));
+        Assert.Equal(UpdateCheckStatus.Error, result.Status);
+        Assert.Contains(nameof(ManifestCheck.Expired), result.Detail);
     }
 
     [Fact]
