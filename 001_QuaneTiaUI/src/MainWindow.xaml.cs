@@ -223,7 +223,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            string line = $"{DateTime.Now:HH:mm:ss.fff},{thumpDb:0.0},{presenceDb:0.0},{compressorEnabled},{gain:0.000},{giveBack:0.000},{protectedBandDb:0.0}{Environment.NewLine}";
+            string line = FormattableString.Invariant($"{DateTime.Now:HH:mm:ss.fff},{thumpDb:0.0},{presenceDb:0.0},{compressorEnabled},{gain:0.000},{giveBack:0.000},{protectedBandDb:0.0}{Environment.NewLine}");
             File.AppendAllText(Path.Combine(AppContext.BaseDirectory, "level-log.csv"), line);
         }
         catch
@@ -277,7 +277,7 @@ public partial class MainWindow : Window
         {
             string file = Path.Combine(AppContext.BaseDirectory, fileName);
             string line = DateTime.Now.ToString("HH:mm:ss.fff");
-            foreach (float db in peaksDb) line += $",{db:0.0}";
+            foreach (float db in peaksDb) line += FormattableString.Invariant($",{db:0.0}");
             File.AppendAllText(file, line + Environment.NewLine);
         }
         catch
