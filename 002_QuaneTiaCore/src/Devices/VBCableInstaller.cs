@@ -43,7 +43,7 @@ public static class VBCableInstaller
             await using var fileStream = File.Create(zipPath);
             await response.Content.CopyToAsync(fileStream, cancellationToken);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             return new VBCableInstallResult(VBCableInstallStatus.DownloadFailed, ex.Message);
         }

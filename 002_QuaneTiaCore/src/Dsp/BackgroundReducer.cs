@@ -23,10 +23,10 @@ public sealed class BackgroundReducer : ISampleProvider
     /// </summary>
     private const int Hop = 128;           // N/2: 50% overlap
     /// <summary>
-    /// The ring keeps one frame plus one extra hop, so StartWet can reach back two frames that
-    /// overlap by a hop.
+    /// The ring keeps one frame plus two extra hops, so StartWet can reach back two frames that
+    /// overlap by a hop from any point inside the current hop.
     /// </summary>
-    private const int RingLen = N + Half;  // N + Half
+    private const int RingLen = N + Half + Hop;
     private const int FadeSamples = 256;   // dry->wet fade
     private const int GateBlock = 16;
 
@@ -46,7 +46,7 @@ public sealed class BackgroundReducer : ISampleProvider
     private readonly float[] _cos = new float[128], _sin = new float[128];
     private readonly int[] _rev = new int[N];
     private readonly float[] _re = new float[N], _im = new float[N], _win = new float[N];
-    private readonly float[] _ringL = new float[N + Half], _ringR = new float[N + Half];
+    private readonly float[] _ringL = new float[RingLen], _ringR = new float[RingLen];
     private readonly float[] _olaL = new float[N], _olaR = new float[N];
     private readonly float[] _blockL = new float[Hop], _blockR = new float[Hop];
     private readonly float[] _smoothP = new float[Half + 1];
@@ -244,7 +244,7 @@ public sealed class BackgroundReducer : ISampleProvider
             if (++_sinceFrame == Hop)
             {
                 _sinceFrame = 0;
-                ProcessFrame(Hop, gFloor, emit: true);
+                ProcessFrame(RingLen - N, gFloor, emit: true);
             }
 
             // Keyed on the dry input too, so an onset the output still holds back opens the gate

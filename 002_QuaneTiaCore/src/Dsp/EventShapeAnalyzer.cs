@@ -18,8 +18,8 @@ namespace QuaneTia.Core.Dsp;
 /// Scores:
 ///   - GunScore: fast attack, spiky short-window crest, deep fast/slow extinction.
 ///   - FootstepScore: thump/presence-led event with a moderate attack ramp.
-///   - ExplosionScore: sub-led event with a low crest and shallow extinction on a quiet
-///     background.
+///   - ExplosionScore: sub-led event with a low crest and shallow extinction, above a level
+///     floor.
 ///
 /// The spatial layer is heuristic, not a true position solve: the point estimate lifts the
 /// footstep score and the wide estimate lifts the explosion score.
@@ -374,13 +374,13 @@ public sealed class EventShapeAnalyzer : ISampleProvider
         float footGate = MathF.Max(Rise(extDb, 1.2f, 6f), 0.35f);
         float footC = shortAtk * thumpLed * footGate;
 
-        // Explosion: sub-led, low crest, shallow extinction, on a quiet background.
+        // Explosion: sub-led, low crest, shallow extinction, and not near silence.
         float subRise = Rise(subFrac, 0.38f, 0.68f);
         float explShort = Fall(crest, 2.3f, 5.5f);
         float explFlat = Fall(extDb, 1f, 6f);
-        // The quiet test reads the slow envelope in dBFS: -58 dB or lower gives 1... it rises from
-        // 0 at -58 dB to 1 at -36 dB, so louder backgrounds favour the explosion score and
-        // near-silence suppresses it.
+        // The level test reads the slow envelope in dBFS, which follows the event itself within
+        // about 100 ms: it rises from 0 at -58 dB to 1 at -36 dB, so a faint rumble never scores as
+        // an explosion.
         float explQuiet = Rise(LinDb(_slowEnv), -58f, -36f);
         // Flatness is floored at 0.45, so a deep extinction lowers the explosion capture but never
         // removes it.

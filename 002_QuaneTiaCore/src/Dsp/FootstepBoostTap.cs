@@ -86,6 +86,8 @@ public sealed class FootstepBoostTap : ISampleProvider
     private readonly float[][] _fastEnvelope;
     private readonly float[][] _slowEnvelope;
     private readonly float[][] _currentGain;
+    // The band edges the filters were last tuned to.
+    private (float, float, float, float) _tunedCutoffs;
 
     public FootstepBoostTap(ISampleProvider source)
     {
@@ -164,6 +166,11 @@ public sealed class FootstepBoostTap : ISampleProvider
         // resumes with old gain state.
         if (!Enabled)
             return read;
+
+        // Band edges set after construction take effect here; the first enabled read retunes to the
+        // edges the filters were built with, which changes nothing.
+        BandFilterTuning.Retune(ref _tunedCutoffs, (ThumpLowCutoffHz, ThumpHighCutoffHz, PresenceLowCutoffHz, PresenceHighCutoffHz),
+            WaveFormat.SampleRate, _thumpHighPass, _thumpLowPass, _presenceHighPass, _presenceLowPass);
 
         for (int f = 0; f < frames; f++)
         {

@@ -50,6 +50,8 @@ public sealed class MultibandTransientShaper : ISampleProvider
     private readonly BiQuadFilter[][] _thumpLowPass;
     private readonly BiQuadFilter[][] _presenceHighPass;
     private readonly BiQuadFilter[][] _presenceLowPass;
+    // The band edges the filters were last tuned to.
+    private (float, float, float, float) _tunedCutoffs;
 
     // 峰值滤波器 (峰值EQ/提升频段,增益由 gain control 动态控制)
     private readonly BiQuadFilter[] _thumpPeak;
@@ -150,6 +152,11 @@ public sealed class MultibandTransientShaper : ISampleProvider
         // When disabled, the filters and envelopes are not advanced, so re-enabling resumes from
         // the state they held at the moment of disabling.
         if (!Enabled) return samplesRead;
+
+        // Band edges set after construction take effect here; the first enabled read retunes to the
+        // edges the filters were built with, which changes nothing.
+        BandFilterTuning.Retune(ref _tunedCutoffs, (ThumpLowCutoffHz, ThumpHighCutoffHz, PresenceLowCutoffHz, PresenceHighCutoffHz),
+            WaveFormat.SampleRate, _thumpHighPass, _thumpLowPass, _presenceHighPass, _presenceLowPass);
 
         // 每帧缓冲区重用
         if (_dryFrame.Length < _channels)

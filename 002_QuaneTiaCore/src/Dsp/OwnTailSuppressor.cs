@@ -65,7 +65,7 @@ internal sealed class OwnTailSuppressor
     private int _armed;
     private long _dbgFrames;
 
-    private readonly int _dbgSkip = 0;
+    private readonly int _dbgSkip = -1;
     public bool IsArmed => _armed > 0;
 
     /// <summary>
@@ -113,8 +113,8 @@ internal sealed class OwnTailSuppressor
 
         for (var c = 0; c < _channels; c++)
         {
-            // The channel with index _dbgSkip is left untouched: its sample is neither split nor
-            // rewritten, and its filter state does not advance.
+            // A channel with index _dbgSkip would be left untouched (neither split nor rewritten);
+            // at -1 no channel is skipped.
             if (c == _dbgSkip) continue;
             var x = buffer[o + c];
             var band = _band[c];

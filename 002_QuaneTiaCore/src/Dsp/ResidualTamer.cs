@@ -19,6 +19,8 @@ public sealed class ResidualTamer : ISampleProvider
     private readonly BiQuadFilter[][] _presenceLowPass;
     private float _envelope;
     private float _lastDetectorCutoffHz = -1f;
+    // The band edges the filters were last tuned to.
+    private (float, float, float, float) _tunedCutoffs;
     private float[] _dryFrame = Array.Empty<float>();
     private float[] _thumpFrame = Array.Empty<float>();
     private float[] _presenceFrame = Array.Empty<float>();
@@ -75,8 +77,8 @@ public sealed class ResidualTamer : ISampleProvider
         _presenceLowPass = new BiQuadFilter[_channels][];
         for (var channel = 0; channel < _channels; channel++)
         {
-            // The filters are built with the property defaults. Only the detector cutoff is
-            // re-read later, so thump and presence cutoffs set after construction have no effect.
+            // The filters are built with the property defaults; Read retunes them when a cutoff
+            // is set after construction.
             _detectorLowPass[channel] = BiQuadFilter.LowPassFilter(sampleRate, DetectorCutoffHz, 0.7071f);
             // Two cascaded 0.7071-Q stages per edge give a steeper slope than a single biquad.
             _thumpHighPass[channel] = new[]
@@ -126,6 +128,11 @@ public sealed class ResidualTamer : ISampleProvider
             }
             _lastDetectorCutoffHz = DetectorCutoffHz;
         }
+
+        // Band edges set after construction take effect here; the first enabled read retunes to the
+        // edges the filters were built with, which changes nothing.
+        BandFilterTuning.Retune(ref _tunedCutoffs, (ThumpLowCutoffHz, ThumpHighCutoffHz, PresenceLowCutoffHz, PresenceHighCutoffHz),
+            WaveFormat.SampleRate, _thumpHighPass, _thumpLowPass, _presenceHighPass, _presenceLowPass);
 
         if (_dryFrame.Length < _channels)
         {

@@ -23,6 +23,8 @@ namespace QuaneTia.Core.Dsp
         private readonly BiQuadFilter[][] _thumpLowPass;
         private readonly BiQuadFilter[][] _presenceHighPass;
         private readonly BiQuadFilter[][] _presenceLowPass;
+        // The band edges the filters were last tuned to.
+        private (float, float, float, float) _tunedCutoffs;
 
         private const float ProtectedEnvAttackMs = 8f;
         private const float ProtectedEnvReleaseMs = 120f;
@@ -122,6 +124,11 @@ namespace QuaneTia.Core.Dsp
         {
             int read = _source.Read(buffer, offset, count);
             if (!Enabled) return read;
+
+            // Band edges set after construction take effect here; the first enabled read retunes to the
+            // edges the filters were built with, which changes nothing.
+            BandFilterTuning.Retune(ref _tunedCutoffs, (ThumpLowCutoffHz, ThumpHighCutoffHz, PresenceLowCutoffHz, PresenceHighCutoffHz),
+                WaveFormat.SampleRate, _thumpHighPass, _thumpLowPass, _presenceHighPass, _presenceLowPass);
 
             if (_dryFrame.Length < _channels)
             {

@@ -44,11 +44,11 @@ public sealed class UiSfxTamer : ISampleProvider
     /// <summary>5-5000 ms; default 180.</summary>
     public float ReleaseMs { get; set; } = 180f;
 
-    // ---- protected-body output band bounds (read when the filters are built) -----------
+    // ---- protected-body output band bounds (the filters are retuned in Read) -------------
     public float ThumpLowCutoffHz { get; set; } = 80f;
     /// <summary>
-    /// Thump and presence bounds are read only in the constructor, so changing them after
-    /// construction has no effect; only the detector band is rebuilt in Read.
+    /// Thump and presence bounds, like the detector band, are read again in Read, so changing them
+    /// after construction takes effect on the next read.
     /// </summary>
     public float ThumpHighCutoffHz { get; set; } = 450f;
     public float PresenceLowCutoffHz { get; set; } = 2200f;
@@ -84,6 +84,8 @@ public sealed class UiSfxTamer : ISampleProvider
     // Detector band bounds the filters were last configured for in Read.
     private float _lastDetectorLowHz = -1f;
     private float _lastDetectorHighHz = -1f;
+    // The band edges the filters were last tuned to.
+    private (float, float, float, float) _tunedCutoffs;
 
     /// <summary>The gain reduction, in dB, the last frame settled on (before adaptive protection).</summary>
     public float LastReductionDb { get; private set; }
@@ -193,6 +195,11 @@ public sealed class UiSfxTamer : ISampleProvider
             _lastDetectorLowHz = DetectorLowHz;
             _lastDetectorHighHz = DetectorHighHz;
         }
+
+        // Band edges set after construction take effect here; the first enabled read retunes to the
+        // edges the filters were built with, which changes nothing.
+        BandFilterTuning.Retune(ref _tunedCutoffs, (ThumpLowCutoffHz, ThumpHighCutoffHz, PresenceLowCutoffHz, PresenceHighCutoffHz),
+            WaveFormat.SampleRate, _thumpHighPass, _thumpLowPass, _presenceHighPass, _presenceLowPass);
 
         // The scratch frames are sized once and reused; after the first Read no allocations happen
         // per call.
